@@ -266,6 +266,7 @@ namespace SmeltedTeleport
             // The candidates: only names in this set can ever be returned.
             var notAllowed = new HashSet<string>(blocked, Names);
             var allowed = new HashSet<string>(Names);
+            var kept = new HashSet<string>(keepBlocked, Names);
 
             foreach (var change in conversions)
                 if (change.Value != null && notAllowed.Contains(change.Value)) allowed.Add(change.Value);
@@ -287,9 +288,9 @@ namespace SmeltedTeleport
                     foreach (var recipe in recipes)
                     {
                         var made = recipe.Key;
-                        // Recipes for items that are already portable, or already allowed, are
-                        // passed over.
-                        if (made == null || recipe.Value == null || !notAllowed.Contains(made) || allowed.Contains(made)) continue;
+                        // Recipes for items that are already portable, already allowed, or kept
+                        // blocked, are passed over.
+                        if (made == null || recipe.Value == null || !notAllowed.Contains(made) || allowed.Contains(made) || kept.Contains(made)) continue;
                         bool madeFromAllowed = false, madeOnlyFromAllowed = true;
                         foreach (var needed in recipe.Value)
                         {

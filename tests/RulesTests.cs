@@ -30,6 +30,14 @@ public sealed class RulesTests
     }
 
     [Fact]
+    public void KeptItemNeverCountsAsAnAllowedIngredient()
+    {
+        var allowed = Allowed(new[] { "Copper", "Tin", "Bronze", "BronzeSpear" }, new[] { "Copper", "Tin" },
+            new[] { new[] { "Bronze", "Copper", "Tin" }, new[] { "BronzeSpear", "Bronze", "Wood" } }, None, "Bronze");
+        Assert.True(allowed.SetEquals(new[] { "Copper", "Tin" }));
+    }
+
+    [Fact]
     public void ParseNamesSplitsOnCommasSemicolonsAndWhitespace()
     {
         Assert.Equal(new[] { "A", "B", "C", "D" }, TeleportRules.ParseNames(" A, B;;C\tD\n,"));
