@@ -308,8 +308,6 @@ namespace SmeltedTeleport
                 }
             }
 
-            // Last of all, so that alloying can never undo it.
-            foreach (var name in keepBlocked) allowed.Remove(name);
             return allowed;
         }
 
