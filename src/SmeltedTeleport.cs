@@ -187,7 +187,7 @@ namespace SmeltedTeleport
                 // Changes the shared data object itself, which is why it is recorded and reset
                 // before the next run or on destroy.
                 entry.Value.m_teleportable = true;
-                Plugin.opened.Add(entry.Value);
+                opened.Add(entry.Value);
                 nowOpen.Add(entry.Key);
             }
             nowOpen.Sort(StringComparer.Ordinal);
