@@ -264,14 +264,14 @@ namespace SmeltedTeleport
             bool allowCrafted, IEnumerable<string> alsoAllow, IEnumerable<string> keepBlocked)
         {
             // The candidates: only names in this set can ever be returned.
-            var notAllowed = new HashSet<string>(blocked, Names);
+            var candidates = new HashSet<string>(blocked, Names);
             var allowed = new HashSet<string>(Names);
             var kept = new HashSet<string>(keepBlocked, Names);
 
             foreach (var change in conversions)
-                if (change.Value != null && notAllowed.Contains(change.Value)) allowed.Add(change.Value);
+                if (change.Value != null && candidates.Contains(change.Value)) allowed.Add(change.Value);
             foreach (var name in alsoAllow)
-                if (notAllowed.Contains(name)) allowed.Add(name);
+                if (candidates.Contains(name)) allowed.Add(name);
             // Removed before alloying too, so a kept item never counts as an allowed ingredient.
             foreach (var name in keepBlocked) allowed.Remove(name);
 
@@ -280,7 +280,7 @@ namespace SmeltedTeleport
             {
                 // Each pass can allow items that later recipes need, so passes repeat until one
                 // adds nothing. This always ends, because allowed only grows and never exceeds
-                // notAllowed.
+                // candidates.
                 bool grew = true;
                 while (grew)
                 {
@@ -290,14 +290,14 @@ namespace SmeltedTeleport
                         var made = recipe.Key;
                         // Recipes for items that are already portable, already allowed, or kept
                         // blocked, are passed over.
-                        if (made == null || recipe.Value == null || !notAllowed.Contains(made) || allowed.Contains(made) || kept.Contains(made)) continue;
+                        if (made == null || recipe.Value == null || !candidates.Contains(made) || allowed.Contains(made) || kept.Contains(made)) continue;
                         bool madeFromAllowed = false, madeOnlyFromAllowed = true;
                         foreach (var needed in recipe.Value)
                         {
                             // An ingredient that was never blocked, such as wood, counts neither
                             // way; a blocked one that is not allowed disqualifies the recipe.
                             if (allowed.Contains(needed)) madeFromAllowed = true;
-                            else if (notAllowed.Contains(needed)) madeOnlyFromAllowed = false;
+                            else if (candidates.Contains(needed)) madeOnlyFromAllowed = false;
                         }
                         // If Bronze needs Copper and Tin and both are allowed, Bronze is added; a
                         // recipe with no blocked ingredients at all is not. Add returns false for
