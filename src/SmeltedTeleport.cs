@@ -126,7 +126,7 @@ namespace SmeltedTeleport
             }
 
             // Everything the game says portals must refuse.
-            var blocked = new Dictionary<string, ItemDrop.ItemData.SharedData>(TeleportRules.Names);
+            var blocked = new Dictionary<string, ItemDrop.ItemData.SharedData>(TeleportRules.NameComparer);
             foreach (GameObject prefab in objects.m_items)
             {
                 if (prefab == null) continue;
@@ -254,7 +254,7 @@ namespace SmeltedTeleport
         /// <summary>
         /// One comparer for every set, so all name matching ignores case.
         /// </summary>
-        internal static readonly StringComparer Names = StringComparer.OrdinalIgnoreCase;
+        internal static readonly StringComparer NameComparer = StringComparer.OrdinalIgnoreCase;
 
         // Of the blocked items, accepted: every item a station turns into, whatever AlsoAllow lists,
         // and, if allowed, any recipe whose blocked ingredients are all already accepted.
@@ -264,9 +264,9 @@ namespace SmeltedTeleport
             bool allowCrafted, IEnumerable<string> alsoAllow, IEnumerable<string> keepBlocked)
         {
             // The candidates: only names in this set can ever be returned.
-            var candidates = new HashSet<string>(blocked, Names);
-            var allowed = new HashSet<string>(Names);
-            var kept = new HashSet<string>(keepBlocked, Names);
+            var candidates = new HashSet<string>(blocked, NameComparer);
+            var allowed = new HashSet<string>(NameComparer);
+            var kept = new HashSet<string>(keepBlocked, NameComparer);
 
             foreach (var change in conversions)
                 if (change.Value != null && candidates.Contains(change.Value)) allowed.Add(change.Value);
